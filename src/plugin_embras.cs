@@ -2050,7 +2050,7 @@ namespace plugins
         private void GravaRetornoConsultarLote(string resposta, string chave)
         {
             StreamWriter gravaMsgRetorno;
-            gravaMsgRetorno = new StreamWriter("lotes\\" + chave);
+            gravaMsgRetorno = new StreamWriter(Path.Combine("lotes", chave));
             gravaMsgRetorno.WriteLine(resposta);
             gravaMsgRetorno.Close();
         }
@@ -2062,10 +2062,10 @@ namespace plugins
             string respPrefeitura = "";
             try
             {
-                if (Directory.Exists("lotes") && File.Exists("lotes\\" + chave))
+                if (Directory.Exists("lotes") && File.Exists(Path.Combine("lotes", chave)))
                 {
                     XmlDocument xmlConLote = new XmlDocument();
-                    xmlConLote.Load("lotes\\" + chave);
+                    xmlConLote.Load(Path.Combine("lotes", chave));
 
                     respPrefeitura = xmlConLote.OuterXml;
                 }

@@ -1,0 +1,330 @@
+// The municipality's schema classes (http://www.abrasf.org.br/nfse.xsd, version 2.01), with the members the plug-in uses.
+using System;
+using System.Xml.Serialization;
+
+namespace nfse_embras
+{
+    public enum ItemChoiceType { Cnpj, Cpf }
+
+    public class tcCpfCnpj
+    {
+        [XmlElement("Cnpj", typeof(string)), XmlElement("Cpf", typeof(string)), XmlChoiceIdentifier("ItemElementName")]
+        public string Item;
+        [XmlIgnore] public ItemChoiceType ItemElementName;
+    }
+
+    public class tcEndereco
+    {
+        public string Endereco;
+        public string Numero;
+        public string Complemento;
+        public string Bairro;
+        public int CodigoMunicipio;
+        [XmlIgnore] public bool CodigoMunicipioSpecified;
+        public string Uf;
+        public string CodigoPais;
+        public string Cep;
+    }
+
+    public class tcContato
+    {
+        public string Telefone;
+        public string Email;
+    }
+
+    public class tcIdentificacaoOrgaoGerador
+    {
+        public int CodigoMunicipio;
+        public string Uf;
+    }
+
+    public class tcIdentificacaoRps
+    {
+        public string Numero;
+        public string Serie;
+        public sbyte Tipo;
+    }
+
+    public class tcIdentificacaoPrestador
+    {
+        public tcCpfCnpj CpfCnpj;
+        public string InscricaoMunicipal;
+    }
+
+    public class tcIdentificacaoTomador
+    {
+        public tcCpfCnpj CpfCnpj;
+        public string InscricaoMunicipal;
+    }
+
+    public class tcDadosTomador
+    {
+        public tcIdentificacaoTomador IdentificacaoTomador;
+        public string RazaoSocial;
+        public tcEndereco Endereco;
+        public tcContato Contato;
+    }
+
+    public class tcDadosPrestador
+    {
+        public tcEndereco Endereco;
+    }
+
+    public class tcDadosIntermediario { }
+
+    public class tcValoresDeclaracaoServico
+    {
+        public decimal ValorServicos;
+        public decimal ValorDeducoes;
+        [XmlIgnore] public bool ValorDeducoesSpecified;
+        public decimal ValorPis;
+        [XmlIgnore] public bool ValorPisSpecified;
+        public decimal ValorCofins;
+        [XmlIgnore] public bool ValorCofinsSpecified;
+        public decimal ValorInss;
+        [XmlIgnore] public bool ValorInssSpecified;
+        public decimal ValorIr;
+        [XmlIgnore] public bool ValorIrSpecified;
+        public decimal ValorCsll;
+        [XmlIgnore] public bool ValorCsllSpecified;
+        public decimal OutrasRetencoes;
+        [XmlIgnore] public bool OutrasRetencoesSpecified;
+        public decimal ValorIss;
+        [XmlIgnore] public bool ValorIssSpecified;
+        public decimal Aliquota;
+        [XmlIgnore] public bool AliquotaSpecified;
+        public decimal DescontoIncondicionado;
+        [XmlIgnore] public bool DescontoIncondicionadoSpecified;
+        public decimal DescontoCondicionado;
+        [XmlIgnore] public bool DescontoCondicionadoSpecified;
+    }
+
+    public class tcValoresNfse
+    {
+        public decimal BaseCalculo;
+        [XmlIgnore] public bool BaseCalculoSpecified;
+        public decimal Aliquota;
+        [XmlIgnore] public bool AliquotaSpecified;
+        public decimal ValorIss;
+        [XmlIgnore] public bool ValorIssSpecified;
+        public decimal ValorLiquidoNfse;
+    }
+
+    public class tcDadosServico
+    {
+        public tcValoresDeclaracaoServico Valores;
+        public sbyte IssRetido;
+        public sbyte ResponsavelRetencao;
+        [XmlIgnore] public bool ResponsavelRetencaoSpecified;
+        public string ItemListaServico;
+        public int CodigoCnae;
+        [XmlIgnore] public bool CodigoCnaeSpecified;
+        public string CodigoTributacaoMunicipio;
+        public string Discriminacao;
+        public int CodigoMunicipio;
+        public string CodigoPais;
+        public sbyte ExigibilidadeISS;
+        public int MunicipioIncidencia;
+        [XmlIgnore] public bool MunicipioIncidenciaSpecified;
+        public string NumeroProcesso;
+    }
+
+    public class tcInfRps
+    {
+        public tcIdentificacaoRps IdentificacaoRps;
+        [XmlElement(DataType = "date")] public DateTime DataEmissao;
+        public sbyte Status;
+        public tcIdentificacaoRps RpsSubstituido;
+    }
+
+    public class tcInfDeclaracaoPrestacaoServico
+    {
+        public tcInfRps Rps;
+        [XmlElement(DataType = "date")] public DateTime Competencia;
+        public tcDadosServico Servico;
+        public tcIdentificacaoPrestador Prestador;
+        public tcDadosTomador Tomador;
+        public tcDadosIntermediario Intermediario;
+        public sbyte RegimeEspecialTributacao;
+        [XmlIgnore] public bool RegimeEspecialTributacaoSpecified;
+        public sbyte OptanteSimplesNacional;
+        public sbyte IncentivoFiscal;
+        [XmlAttribute] public string Id;
+    }
+
+    public class tcDeclaracaoPrestacaoServico
+    {
+        public tcInfDeclaracaoPrestacaoServico InfDeclaracaoPrestacaoServico;
+    }
+
+    public class tcLoteRps
+    {
+        [XmlAttribute] public string Id;
+        [XmlAttribute] public string versao;
+        public string NumeroLote;
+        public tcCpfCnpj CpfCnpj;
+        public string InscricaoMunicipal;
+        public int QuantidadeRps;
+        [XmlArrayItem("Rps")] public tcDeclaracaoPrestacaoServico[] ListaRps;
+    }
+
+    [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+    public class EnviarLoteRpsEnvio
+    {
+        public tcLoteRps LoteRps;
+    }
+
+    [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+    public class EnviarLoteRpsSincronoEnvio
+    {
+        public tcLoteRps LoteRps;
+    }
+
+    public class EnviarLoteRpsResposta { }
+
+    public class EnviarLoteRpsSincronoResposta { }
+
+    [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+    public class ConsultarLoteRpsEnvio
+    {
+        public tcIdentificacaoPrestador Prestador;
+        public string Protocolo;
+    }
+
+    public class tcMensagemRetorno
+    {
+        public string Codigo;
+        public string Mensagem;
+        public string Correcao;
+    }
+
+    public class ListaMensagemRetorno
+    {
+        [XmlElement] public tcMensagemRetorno[] MensagemRetorno;
+    }
+
+    public class tcMensagemRetornoLote
+    {
+        public tcIdentificacaoRps IdentificacaoRps;
+        public string Codigo;
+        public string Mensagem;
+    }
+
+    public class ListaMensagemRetornoLote
+    {
+        [XmlElement] public tcMensagemRetornoLote[] MensagemRetorno;
+    }
+
+    public class tcInfNfse
+    {
+        public string Numero;
+        public string CodigoVerificacao;
+        public DateTime DataEmissao;
+        public tcValoresNfse ValoresNfse;
+        public decimal ValorCredito;
+        [XmlIgnore] public bool ValorCreditoSpecified;
+        public tcDadosPrestador PrestadorServico;
+        public tcIdentificacaoOrgaoGerador OrgaoGerador;
+        public tcDeclaracaoPrestacaoServico DeclaracaoPrestacaoServico;
+        [XmlAttribute] public string Id;
+    }
+
+    public class tcNfse
+    {
+        public tcInfNfse InfNfse;
+    }
+
+    public class tcCompNfse
+    {
+        public tcNfse Nfse;
+    }
+
+    public class ConsultarLoteRpsRespostaListaNfse
+    {
+        [XmlElement] public tcCompNfse[] CompNfse;
+    }
+
+    [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+    public class ConsultarLoteRpsResposta
+    {
+        public sbyte Situacao;
+        [XmlElement("ListaNfse", typeof(ConsultarLoteRpsRespostaListaNfse))]
+        [XmlElement("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
+        [XmlElement("ListaMensagemRetornoLote", typeof(ListaMensagemRetornoLote))]
+        public object Item;
+    }
+
+    [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+    public class ConsultarNfseRpsEnvio
+    {
+        public tcIdentificacaoRps IdentificacaoRps;
+        public tcIdentificacaoPrestador Prestador;
+    }
+
+    public class ConsultarNfseRpsResposta { }
+
+    public class ConsultarNfseFaixaEnvioFaixa
+    {
+        public string NumeroNfseInicial;
+        public string NumeroNfseFinal;
+    }
+
+    [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+    public class ConsultarNfseFaixaEnvio
+    {
+        public tcIdentificacaoPrestador Prestador;
+        public ConsultarNfseFaixaEnvioFaixa Faixa;
+        public int Pagina;
+    }
+
+    public class tcIdentificacaoNfse
+    {
+        public string Numero;
+        public tcCpfCnpj CpfCnpj;
+        public string InscricaoMunicipal;
+        public int CodigoMunicipio;
+    }
+
+    public class tcInfPedidoCancelamento
+    {
+        public tcIdentificacaoNfse IdentificacaoNfse;
+        public sbyte CodigoCancelamento;
+        [XmlIgnore] public bool CodigoCancelamentoSpecified;
+        [XmlAttribute] public string Id;
+    }
+
+    public class tcPedidoCancelamento
+    {
+        public tcInfPedidoCancelamento InfPedidoCancelamento;
+    }
+
+    [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+    public class CancelarNfseEnvio
+    {
+        public tcPedidoCancelamento Pedido;
+    }
+
+    public class tcConfirmacaoCancelamento
+    {
+        public tcPedidoCancelamento Pedido;
+        public DateTime DataHora;
+    }
+
+    public class tcCancelamentoNfse
+    {
+        public tcConfirmacaoCancelamento Confirmacao;
+    }
+
+    public class tcRetCancelamento
+    {
+        public tcCancelamentoNfse NfseCancelamento;
+    }
+
+    [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd")]
+    public class CancelarNfseResposta
+    {
+        [XmlElement("ListaMensagemRetorno", typeof(tcMensagemRetorno[]))]
+        [XmlElement("RetCancelamento", typeof(tcRetCancelamento))]
+        public object Item;
+    }
+}
