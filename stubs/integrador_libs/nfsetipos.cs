@@ -137,7 +137,7 @@ namespace nfsetipos
     public class tcInfRps
     {
         public tcIdentificacaoRps IdentificacaoRps;
-        [XmlElement(DataType = "date")] public DateTime DataEmissao;
+        public DateTime DataEmissao;
         public sbyte Status;
         public tcIdentificacaoRps RpsSubstituido;
         [XmlAttribute] public string Id;
@@ -146,7 +146,7 @@ namespace nfsetipos
     public class tcInfDeclaracaoPrestacaoServico
     {
         public tcInfRps Rps;
-        [XmlElement(DataType = "date")] public DateTime Competencia;
+        public DateTime Competencia;
         public tcDadosServico Servico;
         public tcIdentificacaoPrestador Prestador;
         public tcDadosTomador Tomador;
