@@ -82,6 +82,7 @@ namespace plugins
             serv.Url = url;
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             if (url.StartsWith("https"))
             {
                 serv.ClientCertificates.Add(certificado);
@@ -132,6 +133,7 @@ namespace plugins
 
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             if (url.StartsWith("https"))
             {
@@ -177,6 +179,7 @@ namespace plugins
             serv.Url = url;
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             if (url.StartsWith("https"))
             {
                 serv.ClientCertificates.Add(certificado);
@@ -219,6 +222,7 @@ namespace plugins
             serv.Url = url;
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             if (url.StartsWith("https"))
             {
                 serv.ClientCertificates.Add(certificado);
@@ -265,6 +269,7 @@ namespace plugins
             serv.Url = url;
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             if (url.StartsWith("https"))
             {
                 serv.ClientCertificates.Add(certificado);
