@@ -96,8 +96,9 @@ namespace ws_embras
             string prestador = Prestador(lote);
             List<XElement> listaRps = lote.Element(NS + "ListaRps").Elements(NS + "Rps").ToList();
             List<XElement> erros = new List<XElement>();
-            if ((int)lote.Element(NS + "QuantidadeRps") != listaRps.Count)
-                erros.Add(Mensagem("E69", "QuantidadeRps (" + (int)lote.Element(NS + "QuantidadeRps") + ") difere do número de RPS do lote (" + listaRps.Count + ").", "Informe em QuantidadeRps o número de RPS enviados."));
+            int quantidade = (int)lote.Element(NS + "QuantidadeRps");
+            if (quantidade != listaRps.Count)
+                erros.Add(Mensagem("E69", "QuantidadeRps (" + quantidade + ") difere do número de RPS do lote (" + listaRps.Count + ").", "Informe em QuantidadeRps o número de RPS enviados."));
             List<string> chaves = listaRps.Select(r => ChaveRps(r.Descendants(NS + "IdentificacaoRps").First())).ToList();
             for (int i = 0; i < chaves.Count; i++)
             {
