@@ -59,7 +59,8 @@ public class JobsTests : IDisposable
         Assert.Contains("<NumeroLote>1</NumeroLote>", resposta);
         Assert.Contains("<Protocolo>1.A</Protocolo>", resposta);
         string log = File.ReadAllText("integrador_nfse.log");
-        string assinado = log.Substring(log.IndexOf("ENVIO assinado"), log.IndexOf("RESPOSTA") - log.IndexOf("ENVIO assinado"));
+        int inicio = log.IndexOf("ENVIO assinado");
+        string assinado = log.Substring(inicio, log.IndexOf("RESPOSTA") - inicio);
         Assert.Equal(3, Regex.Matches(assinado, "<SignatureValue>").Count);
     }
 
