@@ -1495,26 +1495,26 @@ namespace plugins
                     nfseDestDeclaracao.ValorServicos = nfseOrigDeclaracao.ValorServicos;
                     nfseDestDeclaracao.ValorDeducoesSpecified = nfseOrigDeclaracao.ValorDeducoesSpecified;
                     nfseDestDeclaracao.ValorDeducoes = nfseOrigDeclaracao.ValorDeducoes;
-                    nfseDestDeclaracao.ValorPisSpecified = nfseDestDeclaracao.ValorPisSpecified;
-                    nfseDestDeclaracao.ValorPis = nfseDestDeclaracao.ValorPis;
-                    nfseDestDeclaracao.ValorCofinsSpecified = nfseDestDeclaracao.ValorCofinsSpecified;
-                    nfseDestDeclaracao.ValorCofins = nfseDestDeclaracao.ValorCofins;
-                    nfseDestDeclaracao.ValorInssSpecified = nfseDestDeclaracao.ValorInssSpecified;
-                    nfseDestDeclaracao.ValorInss = nfseDestDeclaracao.ValorInss;
-                    nfseDestDeclaracao.ValorIrSpecified = nfseDestDeclaracao.ValorIrSpecified;
-                    nfseDestDeclaracao.ValorIr = nfseDestDeclaracao.ValorIr;
-                    nfseDestDeclaracao.ValorCsllSpecified = nfseDestDeclaracao.ValorCsllSpecified;
-                    nfseDestDeclaracao.ValorCsll = nfseDestDeclaracao.ValorCsll;
-                    nfseDestDeclaracao.OutrasRetencoesSpecified = nfseDestDeclaracao.OutrasRetencoesSpecified;
-                    nfseDestDeclaracao.OutrasRetencoes = nfseDestDeclaracao.OutrasRetencoes;
-                    nfseDestDeclaracao.ValorIssSpecified = nfseDestDeclaracao.ValorIssSpecified;
-                    nfseDestDeclaracao.ValorIss = nfseDestDeclaracao.ValorIss;
-                    nfseDestDeclaracao.AliquotaSpecified = nfseDestDeclaracao.AliquotaSpecified;
-                    nfseDestDeclaracao.Aliquota = nfseDestDeclaracao.Aliquota;
-                    nfseDestDeclaracao.DescontoIncondicionadoSpecified = nfseDestDeclaracao.DescontoIncondicionadoSpecified;
-                    nfseDestDeclaracao.DescontoIncondicionado = nfseDestDeclaracao.DescontoIncondicionado;
-                    nfseDestDeclaracao.DescontoCondicionadoSpecified = nfseDestDeclaracao.DescontoCondicionadoSpecified;
-                    nfseDestDeclaracao.DescontoCondicionado = nfseDestDeclaracao.DescontoCondicionado;
+                    nfseDestDeclaracao.ValorPisSpecified = nfseOrigDeclaracao.ValorPisSpecified;
+                    nfseDestDeclaracao.ValorPis = nfseOrigDeclaracao.ValorPis;
+                    nfseDestDeclaracao.ValorCofinsSpecified = nfseOrigDeclaracao.ValorCofinsSpecified;
+                    nfseDestDeclaracao.ValorCofins = nfseOrigDeclaracao.ValorCofins;
+                    nfseDestDeclaracao.ValorInssSpecified = nfseOrigDeclaracao.ValorInssSpecified;
+                    nfseDestDeclaracao.ValorInss = nfseOrigDeclaracao.ValorInss;
+                    nfseDestDeclaracao.ValorIrSpecified = nfseOrigDeclaracao.ValorIrSpecified;
+                    nfseDestDeclaracao.ValorIr = nfseOrigDeclaracao.ValorIr;
+                    nfseDestDeclaracao.ValorCsllSpecified = nfseOrigDeclaracao.ValorCsllSpecified;
+                    nfseDestDeclaracao.ValorCsll = nfseOrigDeclaracao.ValorCsll;
+                    nfseDestDeclaracao.OutrasRetencoesSpecified = nfseOrigDeclaracao.OutrasRetencoesSpecified;
+                    nfseDestDeclaracao.OutrasRetencoes = nfseOrigDeclaracao.OutrasRetencoes;
+                    nfseDestDeclaracao.ValorIssSpecified = nfseOrigDeclaracao.ValorIssSpecified;
+                    nfseDestDeclaracao.ValorIss = nfseOrigDeclaracao.ValorIss;
+                    nfseDestDeclaracao.AliquotaSpecified = nfseOrigDeclaracao.AliquotaSpecified;
+                    nfseDestDeclaracao.Aliquota = nfseOrigDeclaracao.Aliquota;
+                    nfseDestDeclaracao.DescontoIncondicionadoSpecified = nfseOrigDeclaracao.DescontoIncondicionadoSpecified;
+                    nfseDestDeclaracao.DescontoIncondicionado = nfseOrigDeclaracao.DescontoIncondicionado;
+                    nfseDestDeclaracao.DescontoCondicionadoSpecified = nfseOrigDeclaracao.DescontoCondicionadoSpecified;
+                    nfseDestDeclaracao.DescontoCondicionado = nfseOrigDeclaracao.DescontoCondicionado;
                 }
 
                 Log.WriteLine("jj7");
@@ -1522,9 +1522,9 @@ namespace plugins
                 nfseDestServico.IssRetido = nfseOrigServico.IssRetido;
 
                 nfseDestServico.ResponsavelRetencaoSpecified =
-                    nfseDestServico.ResponsavelRetencaoSpecified;
+                    nfseOrigServico.ResponsavelRetencaoSpecified;
 
-                nfseDestServico.ResponsavelRetencao = nfseDestServico.ResponsavelRetencao;
+                nfseDestServico.ResponsavelRetencao = nfseOrigServico.ResponsavelRetencao;
 
 
                 nfseDestServico.ItemListaServico =

@@ -179,4 +179,27 @@ public class JobsTests : IDisposable
         Assert.Equal("1058", mesmoMunicipio.Servico.CodigoPais);
         Assert.Equal("2496", exportacao.Servico.CodigoPais);
     }
+
+    [Fact]
+    public void Conversao_da_nfse_da_prefeitura_leva_valores_e_retencao()
+    {
+        string xml = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse>" +
+                     "<Numero>1</Numero><DataEmissao>2026-12-14T10:00:00</DataEmissao><PrestadorServico /><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico>" +
+                     "<Rps><IdentificacaoRps><Numero>1</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>2026-12-14</DataEmissao></Rps>" +
+                     "<Competencia>2026-12-14</Competencia><Servico><Valores><ValorServicos>100</ValorServicos><ValorPis>0.65</ValorPis><ValorIss>5</ValorIss>" +
+                     "<Aliquota>5</Aliquota><DescontoCondicionado>2</DescontoCondicionado></Valores><IssRetido>1</IssRetido><ResponsavelRetencao>2</ResponsavelRetencao>" +
+                     "</Servico></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarLoteRpsResposta>";
+        nfse_embras.ConsultarLoteRpsResposta prefeitura = (nfse_embras.ConsultarLoteRpsResposta)
+            new System.Xml.Serialization.XmlSerializer(typeof(nfse_embras.ConsultarLoteRpsResposta)).Deserialize(new StringReader(xml));
+
+        ConsultarLoteRpsResposta convertida = new plugins.plugin_embras().ConverteConsultarLoteRpsResposta(prefeitura, xml);
+
+        tcDadosServico servico = ((ConsultarLoteRpsRespostaListaNfse)convertida.Item).CompNfse[0].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico;
+        Assert.True(servico.Valores.ValorPisSpecified && servico.Valores.ValorIssSpecified && servico.Valores.DescontoCondicionadoSpecified);
+        Assert.Equal(0.65m, servico.Valores.ValorPis);
+        Assert.Equal(5m, servico.Valores.Aliquota);
+        Assert.Equal(2m, servico.Valores.DescontoCondicionado);
+        Assert.True(servico.ResponsavelRetencaoSpecified);
+        Assert.Equal(2, servico.ResponsavelRetencao);
+    }
 }
