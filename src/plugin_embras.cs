@@ -1719,7 +1719,7 @@ namespace plugins
                         string respRps = xmlORIG.GetElementsByTagName("Rps", "*")[0].ChildNodes[0].ChildNodes[0].InnerText;
                         string serieRps = xmlORIG.GetElementsByTagName("Serie", "*")[0].InnerText;
                         string respCodigoVerificacao = xmlORIG.GetElementsByTagName("CodigoVerificacao", "*")[0].InnerText;
-                        string DataEmissao = DateTime.Now.ToString();
+                        string DataEmissao = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
                         DataEmissao = DataEmissao.Substring(6, 4) + "-" + DataEmissao.Substring(3, 2) + "-" + DataEmissao.Substring(0, 2) + "T" + DataEmissao.Substring(11);
 
