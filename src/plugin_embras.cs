@@ -992,7 +992,7 @@ namespace plugins
 
                 compNfse[0] = new nfsetipos.tcCompNfse();
 
-                nfse_embras.ConsultarLoteRpsRespostaListaNfse tcBase =
+                nfse_embras.ConsultarLoteRpsRespostaListaNfse listaNfseOrig =
                         (nfse_embras.ConsultarLoteRpsRespostaListaNfse)orig.Item;
 
                 compNfse[0].Nfse = new tcNfse();
@@ -1000,7 +1000,7 @@ namespace plugins
                 compNfse[0].Nfse.InfNfse = new tcInfNfse();
 
 
-                nfse_embras.tcInfNfse nfseOrig = tcBase.CompNfse[0].Nfse.InfNfse;
+                nfse_embras.tcInfNfse nfseOrig = listaNfseOrig.CompNfse[0].Nfse.InfNfse;
                 nfsetipos.tcInfNfse nfseDest = compNfse[0].Nfse.InfNfse;
 
                 ConverteNfse(nfseOrig, nfseDest);
@@ -1090,7 +1090,7 @@ namespace plugins
             {
                 XmlDocument xmlORIG = new XmlDocument();
                 xmlORIG.XmlResolver = null;
-                XmlNodeList respostaNumero = null;
+                XmlNodeList respostaMensagemRetorno = null;
                 XmlNodeList respostaDataEmissao = null;
                 XmlNodeList respostaCompetencia = null;
                 XmlNodeList respostaNfseNumero = null;
@@ -1141,8 +1141,8 @@ namespace plugins
                     if (respostaNfseNumero == null || respostaNfseNumero.Count == 0)
                     {
 
-                        respostaNumero = xmlORIG.GetElementsByTagName("MensagemRetorno", "*");
-                        if (respostaNumero.Count == 0)
+                        respostaMensagemRetorno = xmlORIG.GetElementsByTagName("MensagemRetorno", "*");
+                        if (respostaMensagemRetorno.Count == 0)
                         {
                             msgRetWS = "<MensagemRetorno><Codigo>E999</Codigo><Mensagem>Resposta da Prefeitura retornada vazia</Mensagem><Correcao>" +
                                 "Verefique se os campos enviados estão com o número corretos de caracteres a ser enviados!</Correcao></MensagemRetorno>";
@@ -1241,29 +1241,29 @@ namespace plugins
 
             else if (orig.Item.GetType() == typeof(nfse_embras.tcRetCancelamento))
             {
-                nfse_embras.tcRetCancelamento tcBase =
+                nfse_embras.tcRetCancelamento retCancelamentoOrig =
                         (nfse_embras.tcRetCancelamento)orig.Item;
 
-                if (tcBase.NfseCancelamento == null)
+                if (retCancelamentoOrig.NfseCancelamento == null)
                     return resposta;
 
-                nfsetipos.RetCancelamento origCB = new nfsetipos.RetCancelamento();
-                origCB.NfseCancelamento = new nfsetipos.tcCancelamentoNfse[1];
-                origCB.NfseCancelamento[0] = new nfsetipos.tcCancelamentoNfse();
-                origCB.NfseCancelamento[0].versao = "2.00";
-                nfsetipos.tcConfirmacaoCancelamento tcBase2 = new nfsetipos.tcConfirmacaoCancelamento();
+                nfsetipos.RetCancelamento retCancelamento = new nfsetipos.RetCancelamento();
+                retCancelamento.NfseCancelamento = new nfsetipos.tcCancelamentoNfse[1];
+                retCancelamento.NfseCancelamento[0] = new nfsetipos.tcCancelamentoNfse();
+                retCancelamento.NfseCancelamento[0].versao = "2.00";
+                nfsetipos.tcConfirmacaoCancelamento confirmaCancelamento = new nfsetipos.tcConfirmacaoCancelamento();
 
-                nfse_embras.tcCancelamentoNfse tcCancelamentoNfse = tcBase.NfseCancelamento;
+                nfse_embras.tcCancelamentoNfse tcCancelamentoNfse = retCancelamentoOrig.NfseCancelamento;
                 nfse_embras.tcConfirmacaoCancelamento orgConfirmaCancelamento = tcCancelamentoNfse.Confirmacao;
 
 
 
                 if (orgConfirmaCancelamento.Pedido != null && orgConfirmaCancelamento.Pedido.InfPedidoCancelamento != null)
                 {
-                    tcBase2.Pedido = new nfsetipos.tcPedidoCancelamento();
-                    tcBase2.Pedido.InfPedidoCancelamento = new tcInfPedidoCancelamento();
+                    confirmaCancelamento.Pedido = new nfsetipos.tcPedidoCancelamento();
+                    confirmaCancelamento.Pedido.InfPedidoCancelamento = new tcInfPedidoCancelamento();
 
-                    nfsetipos.tcInfPedidoCancelamento NfseInfPedidoCancelamento = tcBase2.Pedido.InfPedidoCancelamento;
+                    nfsetipos.tcInfPedidoCancelamento NfseInfPedidoCancelamento = confirmaCancelamento.Pedido.InfPedidoCancelamento;
                     nfse_embras.tcInfPedidoCancelamento nfse_tcInfPedidoCancelamento = orgConfirmaCancelamento.Pedido.InfPedidoCancelamento;
 
                     NfseInfPedidoCancelamento.Id = nfse_tcInfPedidoCancelamento.Id;
@@ -1292,15 +1292,15 @@ namespace plugins
                     }
                 }
 
-                tcBase2.DataHora = orgConfirmaCancelamento.DataHora;
+                confirmaCancelamento.DataHora = orgConfirmaCancelamento.DataHora;
 
-                origCB.NfseCancelamento[0].Confirmacao = tcBase2;
-
-
+                retCancelamento.NfseCancelamento[0].Confirmacao = confirmaCancelamento;
 
 
 
-                resposta.Item = origCB;
+
+
+                resposta.Item = retCancelamento;
 
             }
 
@@ -1459,35 +1459,35 @@ namespace plugins
             nfseDest.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico =
                 new nfsetipos.tcInfDeclaracaoPrestacaoServico();
 
-            nfsetipos.tcInfDeclaracaoPrestacaoServico declaracaoOrig = nfseDest.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
+            nfsetipos.tcInfDeclaracaoPrestacaoServico declaracaoDest = nfseDest.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
 
 
             #region InfDeclaracaoPrestacaoServico
 
-            declaracaoOrig.Rps = new tcInfRps();
-            declaracaoOrig.Rps.IdentificacaoRps = new tcIdentificacaoRps();
+            declaracaoDest.Rps = new tcInfRps();
+            declaracaoDest.Rps.IdentificacaoRps = new tcIdentificacaoRps();
 
-            declaracaoOrig.Rps.IdentificacaoRps.Numero = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero;
-            declaracaoOrig.Rps.IdentificacaoRps.Serie = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
-            declaracaoOrig.Rps.IdentificacaoRps.Tipo = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo;
-            declaracaoOrig.Rps.DataEmissao = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.DataEmissao;
-            declaracaoOrig.Rps.Status = 1;
-            declaracaoOrig.Rps.RpsSubstituido = null;
+            declaracaoDest.Rps.IdentificacaoRps.Numero = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero;
+            declaracaoDest.Rps.IdentificacaoRps.Serie = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
+            declaracaoDest.Rps.IdentificacaoRps.Tipo = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo;
+            declaracaoDest.Rps.DataEmissao = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Rps.DataEmissao;
+            declaracaoDest.Rps.Status = 1;
+            declaracaoDest.Rps.RpsSubstituido = null;
 
-            declaracaoOrig.Competencia = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Competencia;
+            declaracaoDest.Competencia = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Competencia;
 
             Log.WriteLine("jj5");
 
             if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico != null)
             {
-                declaracaoOrig.Servico = new tcDadosServico();
+                declaracaoDest.Servico = new tcDadosServico();
 
                 nfse_embras.tcDadosServico nfseOrigServico = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico;
-                nfsetipos.tcDadosServico nfseDestServico = declaracaoOrig.Servico;
+                nfsetipos.tcDadosServico nfseDestServico = declaracaoDest.Servico;
 
                 if (nfseOrigServico.Valores != null)
                 {
-                    declaracaoOrig.Servico.Valores = new tcValoresDeclaracaoServico();
+                    declaracaoDest.Servico.Valores = new tcValoresDeclaracaoServico();
 
                     nfse_embras.tcValoresDeclaracaoServico nfseOrigDeclaracao = nfseOrigServico.Valores;
                     nfsetipos.tcValoresDeclaracaoServico nfseDestDeclaracao = nfseDestServico.Valores;
@@ -1552,77 +1552,77 @@ namespace plugins
             }
 
 
-            #region nde
+            #region Prestador
 
             if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador != null)
             {
-                declaracaoOrig.Prestador = new tcIdentificacaoPrestador();
-                declaracaoOrig.Prestador.CpfCnpj = new tcCpfCnpj();
-                declaracaoOrig.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
-                declaracaoOrig.Prestador.CpfCnpj.Item = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item;
-                declaracaoOrig.Prestador.InscricaoMunicipal = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal;
+                declaracaoDest.Prestador = new tcIdentificacaoPrestador();
+                declaracaoDest.Prestador.CpfCnpj = new tcCpfCnpj();
+                declaracaoDest.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cnpj;
+                declaracaoDest.Prestador.CpfCnpj.Item = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item;
+                declaracaoDest.Prestador.InscricaoMunicipal = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal;
             }
 
             #endregion
 
-            #region fde
+            #region Tomador
 
             if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador != null)
             {
-                declaracaoOrig.Tomador = new tcDadosTomador();
+                declaracaoDest.Tomador = new tcDadosTomador();
 
-                declaracaoOrig.Tomador.IdentificacaoTomador = new tcIdentificacaoTomador();
-                declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
-                declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName =
+                declaracaoDest.Tomador.IdentificacaoTomador = new tcIdentificacaoTomador();
+                declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
+                declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName =
                     (nfsetipos.ItemChoiceType)(nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_embras.ItemChoiceType.Cnpj ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf);
 
-                declaracaoOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj.Item = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item;
 
-                declaracaoOrig.Tomador.IdentificacaoTomador.InscricaoMunicipal = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+                declaracaoDest.Tomador.IdentificacaoTomador.InscricaoMunicipal = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.InscricaoMunicipal;
 
 
-                declaracaoOrig.Tomador.RazaoSocial = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.RazaoSocial;
+                declaracaoDest.Tomador.RazaoSocial = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.RazaoSocial;
 
                 if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco != null)
                 {
 
-                    declaracaoOrig.Tomador.Endereco = new tcEndereco();
-                    declaracaoOrig.Tomador.Endereco.Endereco = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Endereco;
-                    declaracaoOrig.Tomador.Endereco.Numero = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Numero;
-                    declaracaoOrig.Tomador.Endereco.Complemento = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Complemento;
-                    declaracaoOrig.Tomador.Endereco.Bairro = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Bairro;
-                    declaracaoOrig.Tomador.Endereco.CodigoMunicipioSpecified = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipioSpecified;
-                    declaracaoOrig.Tomador.Endereco.CodigoMunicipio = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio;
-                    declaracaoOrig.Tomador.Endereco.Uf = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf;
-                    declaracaoOrig.Tomador.Endereco.CodigoPaisSpecified = (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais != null && nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais != "") ? true : false;
-                    declaracaoOrig.Tomador.Endereco.CodigoPais = (int)System.Convert.ToInt16(nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais);
-                    declaracaoOrig.Tomador.Endereco.Cep = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Cep.ToString();
+                    declaracaoDest.Tomador.Endereco = new tcEndereco();
+                    declaracaoDest.Tomador.Endereco.Endereco = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Endereco;
+                    declaracaoDest.Tomador.Endereco.Numero = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Numero;
+                    declaracaoDest.Tomador.Endereco.Complemento = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Complemento;
+                    declaracaoDest.Tomador.Endereco.Bairro = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Bairro;
+                    declaracaoDest.Tomador.Endereco.CodigoMunicipioSpecified = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipioSpecified;
+                    declaracaoDest.Tomador.Endereco.CodigoMunicipio = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio;
+                    declaracaoDest.Tomador.Endereco.Uf = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf;
+                    declaracaoDest.Tomador.Endereco.CodigoPaisSpecified = (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais != null && nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais != "") ? true : false;
+                    declaracaoDest.Tomador.Endereco.CodigoPais = (int)System.Convert.ToInt16(nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais);
+                    declaracaoDest.Tomador.Endereco.Cep = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Cep.ToString();
                 }
 
                 if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Contato != null)
                 {
-                    declaracaoOrig.Tomador.Contato = new tcContato();
-                    declaracaoOrig.Tomador.Contato.Email = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Contato.Email;
-                    declaracaoOrig.Tomador.Contato.Telefone = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Contato.Telefone;
+                    declaracaoDest.Tomador.Contato = new tcContato();
+                    declaracaoDest.Tomador.Contato.Email = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Contato.Email;
+                    declaracaoDest.Tomador.Contato.Telefone = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Contato.Telefone;
                 }
 
             }
 
             #endregion
 
-            declaracaoOrig.Intermediario = null;
+            declaracaoDest.Intermediario = null;
 
 
 
-            declaracaoOrig.ConstrucaoCivil = null;
+            declaracaoDest.ConstrucaoCivil = null;
 
 
 
-            declaracaoOrig.RegimeEspecialTributacaoSpecified = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.RegimeEspecialTributacaoSpecified;
-            declaracaoOrig.RegimeEspecialTributacao = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.RegimeEspecialTributacao == 0 ? (sbyte)1 : nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.RegimeEspecialTributacao;
+            declaracaoDest.RegimeEspecialTributacaoSpecified = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.RegimeEspecialTributacaoSpecified;
+            declaracaoDest.RegimeEspecialTributacao = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.RegimeEspecialTributacao == 0 ? (sbyte)1 : nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.RegimeEspecialTributacao;
 
-            declaracaoOrig.OptanteSimplesNacional = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.OptanteSimplesNacional;
-            declaracaoOrig.IncentivoFiscal = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.IncentivoFiscal;
+            declaracaoDest.OptanteSimplesNacional = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.OptanteSimplesNacional;
+            declaracaoDest.IncentivoFiscal = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.IncentivoFiscal;
 
             #endregion
 
