@@ -1092,20 +1092,16 @@ namespace plugins
                 xmlORIG.XmlResolver = null;
                 XmlNodeList respostaMensagemRetorno = null;
                 XmlNodeList respostaDataEmissao = null;
-                XmlNodeList respostaCompetencia = null;
                 XmlNodeList respostaNfseNumero = null;
                 XmlNodeList respostaNfseCodigoVerificacao = null;
-                XmlNodeList OptanteSimplesNacional = null;
 
                 xmlORIG.LoadXml(respPref);
 
 
                 //percorrendo ConsultarNfseFaixaResposta
                 respostaDataEmissao = xmlORIG.GetElementsByTagName("DataEmissao", "*");
-                respostaCompetencia = xmlORIG.GetElementsByTagName("Competencia", "*");
                 respostaNfseNumero = xmlORIG.GetElementsByTagName("Numero", "*");
                 respostaNfseCodigoVerificacao = xmlORIG.GetElementsByTagName("CodigoVerificacao", "*");
-                OptanteSimplesNacional = xmlORIG.GetElementsByTagName("OptanteSimplesNacional", "*");
 
                 string msgRetWS = "";
                 XmlNodeList Codigo;
@@ -1327,8 +1323,6 @@ namespace plugins
         {
 
             XmlDocument xmlDocResp = new XmlDocument();
-
-            xmlDocResp = new XmlDocument();
             xmlDocResp.XmlResolver = null;
             xmlDocResp.LoadXml(psXmlResp);
 
@@ -1342,8 +1336,6 @@ namespace plugins
                     //carrega a primeiro nodo
                     XmlNode xmlMensagem = nodeListMensagens[i];
 
-                    string msgCodigo = "";
-
                     //varre os elementos do nodo
                     foreach (XmlNode xmlNode in xmlMensagem.ChildNodes)
                     {
@@ -1351,7 +1343,6 @@ namespace plugins
                         {
                             dest.MensagemRetorno[i] = new nfsetipos.tcMensagemRetorno();
                             dest.MensagemRetorno[i].Codigo = xmlNode.InnerText;
-                            msgCodigo = xmlNode.InnerText;
                         }
 
                         if (xmlNode.LocalName.Equals("Mensagem"))
@@ -1428,7 +1419,7 @@ namespace plugins
                 nfseDest.EnderecoPrestadorServico.CodigoMunicipioSpecified = nfseOrig.PrestadorServico.Endereco.CodigoMunicipioSpecified;
                 nfseDest.EnderecoPrestadorServico.CodigoMunicipio = nfseOrig.PrestadorServico.Endereco.CodigoMunicipio;
                 nfseDest.EnderecoPrestadorServico.Uf = nfseOrig.PrestadorServico.Endereco.Uf;
-                nfseDest.EnderecoPrestadorServico.CodigoPais = (int)System.Convert.ToInt16(nfseOrig.PrestadorServico.Endereco.CodigoPais);
+                nfseDest.EnderecoPrestadorServico.CodigoPais = System.Convert.ToInt16(nfseOrig.PrestadorServico.Endereco.CodigoPais);
                 nfseDest.EnderecoPrestadorServico.CodigoPaisSpecified =
                     nfseDest.EnderecoPrestadorServico.CodigoPais == 0 ? false : true;
                 nfseDest.EnderecoPrestadorServico.Cep = nfseOrig.PrestadorServico.Endereco.Cep;
@@ -1574,7 +1565,7 @@ namespace plugins
                 declaracaoDest.Tomador.IdentificacaoTomador = new tcIdentificacaoTomador();
                 declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
                 declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName =
-                    (nfsetipos.ItemChoiceType)(nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_embras.ItemChoiceType.Cnpj ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf);
+                    nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_embras.ItemChoiceType.Cnpj ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
 
                 declaracaoDest.Tomador.IdentificacaoTomador.CpfCnpj.Item = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item;
 
@@ -1595,7 +1586,7 @@ namespace plugins
                     declaracaoDest.Tomador.Endereco.CodigoMunicipio = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio;
                     declaracaoDest.Tomador.Endereco.Uf = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf;
                     declaracaoDest.Tomador.Endereco.CodigoPaisSpecified = (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais != null && nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais != "") ? true : false;
-                    declaracaoDest.Tomador.Endereco.CodigoPais = (int)System.Convert.ToInt16(nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais);
+                    declaracaoDest.Tomador.Endereco.CodigoPais = System.Convert.ToInt16(nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoPais);
                     declaracaoDest.Tomador.Endereco.Cep = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.Endereco.Cep.ToString();
                 }
 
@@ -1760,7 +1751,6 @@ namespace plugins
             {
                 XmlDocument xmlORIG = new XmlDocument();
                 xmlORIG.XmlResolver = null;
-                XmlNodeList respostaNumero = null;
                 XmlNodeList respostaMensagemRetorno = null;
 
                 //corrige problema de falta da tag <?xml version="1.0"?>
@@ -1771,7 +1761,6 @@ namespace plugins
                     xmlORIG.LoadXml(respPref);
                 }
 
-                respostaNumero = xmlORIG.GetElementsByTagName("Numero", "*");
                 respostaMensagemRetorno = xmlORIG.GetElementsByTagName("MensagemRetorno", "*");
 
                 if (respostaMensagemRetorno != null && respostaMensagemRetorno.Count > 0)
