@@ -7,12 +7,12 @@ using System.Xml.Schema;
 using nfsetipos;
 using Xunit;
 
-public class JobsTests : IDisposable
+public class PluginEmbrasTests : IDisposable
 {
     private readonly ws_embras.ServidorNfse servidor = new ws_embras.ServidorNfse();
     private readonly string url;
 
-    public JobsTests()
+    public PluginEmbrasTests()
     {
         Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
         File.Delete("integrador_nfse.log");
